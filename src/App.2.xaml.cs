@@ -4,7 +4,7 @@ using System.Windows;
 using System.Windows.Navigation;
 using Microsoft.Phone.Controls;
 using Microsoft.Phone.Shell;
-using PuTTY.Resources;
+using Obralio.PuTTY.Resources;
 
 namespace Obralio.PuTTY
 {

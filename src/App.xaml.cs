@@ -54,7 +54,7 @@ namespace Obralio.PuTTY
 
             //Ensure hub is instanced
             // ReSharper disable CSharpWarnings::CS0168
-            Hub hub = Hub.EnsureInstance();
+            Hub.EnsureInstance();
             // ReSharper restore CSharpWarnings::CS0168
         }
 

@@ -558,7 +558,7 @@ namespace Obralio.PuTTY
 		{
 			// Ticks are marshalled to the UI dispatcher, so the engine only ticks on the UI
 			// thread, never on this one.
-			while (_socketMonitor.IsAlive)
+			while (_socketMonitor == Thread.CurrentThread)
 			{
 				if (PuTTYInterop.HasSocketEvent())
 				{
@@ -576,7 +576,6 @@ namespace Obralio.PuTTY
 			}
 			else
 			{
-				_socketMonitor.Abort();
 				_socketMonitor = null;
 			}
 

@@ -34,7 +34,7 @@ namespace Obralio.PuTTY
             SessionsListBox.ItemsSource = Hub.SessionList;
 
             VersionText.Text = string.Format(AppResources.VersionString, Assembly.GetExecutingAssembly().GetName().Version);
-            BasedOnText.Text = string.Format(AppResources.BasedOn, "svn://svn.tartarus.org/sgt/putty-0.63", 10134);
+            BasedOnText.Text = string.Format(AppResources.BasedOn, ImportedVersion.Base, ImportedVersion.Url, ImportedVersion.Revision);
             
             //hide "could be translated" line if it wasn't translated
             if (TranslatedBy.Text == "Translated by XXX")

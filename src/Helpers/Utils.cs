@@ -15,7 +15,7 @@ namespace Obralio.PuTTY.Helpers
         /// Returns each match once, in order of first appearance; text without links gives an empty
         /// sequence.
         /// </summary>
-        public static IEnumerable<string> ExtractUris(string text)
+        public static IEnumerable<string> ExtractUris(this string text)
         {
             var result = new List<string>();
             // A null text makes Match throw.
