@@ -35,7 +35,12 @@ namespace Obralio.PuTTYComp
         LoadSession,
         SaveSession,
         DeleteSession,
-        Open
+        Open,
+        NewTunnel,
+        AddTunnel,
+        TunnelSourcePort,
+        TunnelDestination,
+        TunnelDirection
     }
 
     /// <summary>

@@ -1,28 +1,34 @@
 // Replacement for the missing native engine, written from its callers: connections.
-using System;
+using System.Text;
 
 namespace Obralio.PuTTYComp
 {
     public static partial class PuTTYInterop
     {
+        /// <summary>
+        /// Waits up to 100 ms for something the connection queued for the UI thread.
+        /// </summary>
         public static bool HasSocketEvent()
         {
-            throw new NotImplementedException();
+            return Connection.HasEvent();
         }
 
+        /// <summary>
+        /// Runs what the connection queued (UI thread).
+        /// </summary>
         public static void Tick()
         {
-            throw new NotImplementedException();
+            Connection.Tick();
         }
 
         public static void SendString(string text, bool isUtf8)
         {
-            throw new NotImplementedException();
+            Connection.Send(Encoding.UTF8.GetBytes(text ?? ""));
         }
 
         public static void Disconnect()
         {
-            throw new NotImplementedException();
+            Connection.Close();
         }
     }
 }
