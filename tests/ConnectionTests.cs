@@ -67,17 +67,23 @@ namespace Obralio.PuTTY.Tests
             phone.Send("type Port " + port);
         }
 
-        /// <summary>Taps Open; the first terminal page shows the keyboard settings, closed with ok.</summary>
-        private static string Start(PhoneRunner phone, params string[] answers)
+        /// <summary>
+        /// Taps Open and waits for what the connection asks or reports first (the host key question,
+        /// an error; answered OK): a question that comes while later commands are queued would take
+        /// one of them as its answer. Then closes the keyboard settings that a first terminal page shows.
+        /// </summary>
+        private static string Start(PhoneRunner phone)
         {
-            answers = answers.Concat(new[] { "ok", "ok" }).ToArray();
-            return phone.Send("tap Open", answers) + phone.Send("tap ok", answers);
+            var output = phone.Send("tap Open", "ok") + phone.Send("wait 3000", "ok");
+            if (phone.Send("show").Contains("#KeyboardSettingsOverlay"))
+                output += phone.Send("tap ok", "ok");
+            return output;
         }
 
-        private static string Open(PhoneRunner phone, string protocol, int port, params string[] answers)
+        private static string Open(PhoneRunner phone, string protocol, int port)
         {
             Fill(phone, protocol, port);
-            return Start(phone, answers);
+            return Start(phone);
         }
 
         /// <summary>Whether nothing listens on the port any more (within a few seconds).</summary>
@@ -103,13 +109,13 @@ namespace Obralio.PuTTY.Tests
             return Enumerable.Range(0, data.Length - part.Length + 1).Any(i => data.Skip(i).Take(part.Length).SequenceEqual(part));
         }
 
-        /// <summary>Waits (answering questions) until the page shows text; returns what was printed meanwhile.</summary>
-        private static string Until(PhoneRunner phone, string text, params string[] answers)
+        /// <summary>Waits until the page shows text; returns what was printed meanwhile.</summary>
+        private static string Until(PhoneRunner phone, string text)
         {
             var output = new StringBuilder();
             for (var i = 0; i < 100; i++)
             {
-                output.Append(phone.Send("wait 100", answers));
+                output.Append(phone.Send("wait 100"));
                 var page = phone.Send("show");
                 output.Append(page);
                 if (page.Contains(text))
@@ -126,7 +132,7 @@ namespace Obralio.PuTTY.Tests
 
         private static void Login(PhoneRunner phone)
         {
-            Until(phone, "login as:", "ok");
+            Until(phone, "login as:");
             Enter(phone, "TxtInput", Env("PUTTY_TEST_SSH_USER"));
             Until(phone, "#PassInput");
             Enter(phone, "PassInput", Env("PUTTY_TEST_SSH_PASSWORD"));
@@ -137,8 +143,8 @@ namespace Obralio.PuTTY.Tests
         {
             using (var phone = new PhoneRunner())
             {
-                var output = Open(phone, "SSH", int.Parse(Env("PUTTY_TEST_SSH_PORT")), "ok");
-                output += Until(phone, "login as:", "ok");
+                var output = Open(phone, "SSH", int.Parse(Env("PUTTY_TEST_SSH_PORT")));
+                Until(phone, "login as:");
                 Assert.Contains("[MessageBox] PuTTY Security Alert: The server's host key is not cached.", output);
                 Enter(phone, "TxtInput", Env("PUTTY_TEST_SSH_USER"));
                 Until(phone, "#PassInput");
@@ -178,7 +184,9 @@ namespace Obralio.PuTTY.Tests
                     while (!Encoding.ASCII.GetString(got.ToArray()).EndsWith("guest\r\n"))
                         got.AddRange(buffer.Take(stream.Read(buffer, 0, buffer.Length)));
                     stream.Write(Encoding.ASCII.GetBytes("\r\nWelcome guest\r\n"));
-                    stream.Read(buffer, 0, buffer.Length);
+                    while (stream.Read(buffer, 0, buffer.Length) > 0)
+                    {
+                    }
                     return got.ToArray();
                 }
             });
@@ -235,7 +243,7 @@ namespace Obralio.PuTTY.Tests
             {
                 var keys = Directory.CreateDirectory(Path.Combine(phone.DataHome, "PuTTYPhone", "Local", "keys")).FullName;
                 var file = Path.Combine(keys, Convert.ToBase64String(Encoding.UTF8.GetBytes("work")) + ".ppk");
-                PuTTYInterop.CreateKey("work key", file, 1, 2048, "secret words");
+                PuTTYInterop.CreateKey("work key", file, 1, 1024, "secret words");
                 Directory.CreateDirectory(Path.GetDirectoryName(authorized));
                 File.WriteAllText(authorized, PuTTYInterop.GetPublicKey(file, "secret words") + "\n");
                 try
@@ -244,8 +252,8 @@ namespace Obralio.PuTTY.Tests
                     phone.Send("tap Auth");
                     phone.Send("tap <None Selected>");
                     phone.Send("tap work");
-                    Start(phone, "ok");
-                    Until(phone, "login as:", "ok");
+                    Start(phone);
+                    Until(phone, "login as:");
                     Enter(phone, "TxtInput", Env("PUTTY_TEST_SSH_USER"));
                     Until(phone, "Passphrase for key \"work key\":");
                     Enter(phone, "PassInput", "secret words");
@@ -280,7 +288,7 @@ namespace Obralio.PuTTY.Tests
                     phone.Send("tap Remote");
                 }
                 phone.Send("tap add");
-                Start(phone, "ok");
+                Start(phone);
                 Login(phone);
                 Until(phone, "~$");
                 using (var client = new TcpClient("127.0.0.1", source))

@@ -103,6 +103,7 @@ namespace Obralio.PuTTY.Tests
                 var show = phone.Send("show");
                 Assert.Equal(new[] { "*alpha" }, Sessions(show));
                 Assert.False(Enabled(show, "Save"));
+                Assert.True(Enabled(show, "Open"));
 
                 // Saving under a listed name replaces that session.
                 phone.Send("type \"Host name\" 127.0.0.2");
@@ -147,6 +148,9 @@ namespace Obralio.PuTTY.Tests
             {
                 phone.Send("type \"Host name\" 127.0.0.1");
                 Save(phone, "alpha");
+                // Save is enabled only for a changed form.
+                Assert.Contains("[phone] disabled: Save", phone.Send("tap Save"));
+                phone.Send("type \"Host name\" 127.0.0.2");
                 Save(phone, "beta");
 
                 phone.Send("hold beta");

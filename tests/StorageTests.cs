@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.IsolatedStorage;
+using System.Linq;
 using Xunit;
 
 namespace Obralio.PuTTY.Tests
@@ -28,7 +29,7 @@ namespace Obralio.PuTTY.Tests
             Assert.Equal("", storage.FindSessionName(1));
             storage.WriteStorage("Session.work", new Dictionary<string, object> { { "Port", 2222 } });
             storage.WriteStorage("HostKeys", new Dictionary<string, object>());
-            Assert.Equal("work", storage.FindSessionName(1));
+            Assert.Equal(new[] { "home", "work" }, new[] { storage.FindSessionName(0), storage.FindSessionName(1) }.OrderBy(name => name));
             Assert.Equal("", storage.FindSessionName(2));
             Assert.Equal(2222, storage.OpenStorageKey("Session.work")["Port"]);
             Assert.Empty(storage.OpenStorageKey("Session.none"));

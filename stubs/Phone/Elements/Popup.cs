@@ -5,82 +5,82 @@ using System.Windows.Controls.Primitives;
 
 namespace System.Windows.Controls.Primitives
 {
-    public class Popup : FrameworkElement
-    {
-        internal static readonly List<Popup> Open = new List<Popup>();
+	public class Popup : FrameworkElement
+	{
+		internal static readonly List<Popup> Open = new List<Popup>();
 
-        private UIElement child;
-        private bool isOpen;
+		private UIElement child;
+		private bool isOpen;
 
-        public UIElement Child
-        {
-            get { return child; }
-            set
-            {
-                if (child == value)
-                    return;
-                if (value != null && value.VisualParent != null)
-                    throw new InvalidOperationException("Element is already the child of another element.");
-                ReleaseChild(child);
-                child = value;
-                AdoptChild(child);
-            }
-        }
+		public UIElement Child
+		{
+			get { return child; }
+			set
+			{
+				if (child == value)
+					return;
+				if (value != null && value.VisualParent != null)
+					throw new InvalidOperationException("Element is already the child of another element.");
+				ReleaseChild(child);
+				child = value;
+				AdoptChild(child);
+			}
+		}
 
-        public bool IsOpen
-        {
-            get { return isOpen; }
-            set
-            {
-                if (isOpen == value)
-                    return;
-                isOpen = value;
-                if (value)
-                    Open.Add(this);
-                else
-                    Open.Remove(this);
-                var handler = value ? Opened : Closed;
-                if (handler != null)
-                    handler(this, EventArgs.Empty);
-            }
-        }
+		public bool IsOpen
+		{
+			get { return isOpen; }
+			set
+			{
+				if (isOpen == value)
+					return;
+				isOpen = value;
+				if (value)
+					Open.Add(this);
+				else
+					Open.Remove(this);
+				var handler = value ? Opened : Closed;
+				if (handler != null)
+					handler(this, EventArgs.Empty);
+			}
+		}
 
-        public double HorizontalOffset { get; set; }
-        public double VerticalOffset { get; set; }
+		public double HorizontalOffset { get; set; }
+		public double VerticalOffset { get; set; }
 
-        public event EventHandler Opened;
-        public event EventHandler Closed;
+		public event EventHandler Opened;
+		public event EventHandler Closed;
 
-        public override IEnumerable<UIElement> VisualChildren
-        {
-            get
-            {
-                if (isOpen && child != null)
-                    yield return child;
-            }
-        }
+		public override IEnumerable<UIElement> VisualChildren
+		{
+			get
+			{
+				if (isOpen && child != null)
+					yield return child;
+			}
+		}
 
-        public override IEnumerable<UIElement> LogicalChildren
-        {
-            get
-            {
-                if (child != null)
-                    yield return child;
-            }
-        }
+		public override IEnumerable<UIElement> LogicalChildren
+		{
+			get
+			{
+				if (child != null)
+					yield return child;
+			}
+		}
 
-        // A popup takes no room; its child is as large as it wants, placed at the offsets.
-        internal override Size MeasureOverride(Size available)
-        {
-            if (isOpen && child != null)
-                child.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
-            return new Size();
-        }
+		// A popup takes no room; its child is as large as it wants, placed at the offsets.
+		internal override Size MeasureOverride(Size available)
+		{
+			if (isOpen && child != null)
+				child.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
+			return new Size();
+		}
 
-        internal override void ArrangeOverride(Size final)
-        {
-            if (isOpen && child != null)
-                child.Arrange(new Rect(HorizontalOffset, VerticalOffset, child.DesiredSize.Width, child.DesiredSize.Height));
-        }
-    }
+		internal override void ArrangeOverride(Size final)
+		{
+			if (isOpen && child != null)
+				child.Arrange(new Rect(HorizontalOffset, VerticalOffset, child.DesiredSize.Width, child.DesiredSize.Height));
+		}
+	}
 }

@@ -4,12 +4,12 @@ using System.Windows.Controls;
 
 namespace System.Windows
 {
-    public static class VisualStateManager
-    {
-        public static bool GoToState(Control control, string stateName, bool useTransitions)
-        {
-            control.VisualState = stateName;
-            return true;
-        }
-    }
+	public static class VisualStateManager
+	{
+		public static bool GoToState(Control control, string stateName, bool useTransitions)
+		{
+			control.VisualState = stateName;
+			return true;
+		}
+	}
 }

@@ -2,8 +2,8 @@
 // so a provider exposes the text rows it would draw, which the console phone prints.
 namespace Windows.Phone.Graphics.Interop
 {
-    public interface IDrawingSurfaceContentProvider
-    {
-        string[] TextRows { get; }
-    }
+	public interface IDrawingSurfaceContentProvider
+	{
+		string[] TextRows { get; }
+	}
 }
