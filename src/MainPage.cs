@@ -99,7 +99,11 @@ namespace Obralio.PuTTY
                 Text = AppResources.Save
             };
 
-            _appBtnSave.Click += (sender, e) => Hub.SaveSession();
+            _appBtnSave.Click += (sender, e) =>
+            {
+                Hub.SaveSession();
+                UpdateAppIcons();
+            };
 
             ApplicationBar.Buttons.Add(_appBtnConnect);
             ApplicationBar.Buttons.Add(_appBtnSave);
@@ -208,6 +212,8 @@ namespace Obralio.PuTTY
 
         private void PhoneApplicationPage_BackKeyPress(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            // Back may just have closed the name prompt, which re-enables the buttons.
+            UpdateAppIcons();
             // An earlier cancellation is respected. Otherwise Back closes the settings view and
             // stays on this page.
             if (!e.Cancel && SettingsPivot.Visibility == Visibility.Visible)

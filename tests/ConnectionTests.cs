@@ -35,7 +35,7 @@ namespace Obralio.PuTTY.Tests
         }
 
         /// <summary>A loopback service that sends back what it gets; stopped with the listener.</summary>
-        private static TcpListener EchoService()
+        internal static TcpListener EchoService()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -50,7 +50,7 @@ namespace Obralio.PuTTY.Tests
             return listener;
         }
 
-        private static int PortOf(TcpListener listener)
+        internal static int PortOf(TcpListener listener)
         {
             return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
@@ -80,7 +80,7 @@ namespace Obralio.PuTTY.Tests
             return output;
         }
 
-        private static string Open(PhoneRunner phone, string protocol, int port)
+        internal static string Open(PhoneRunner phone, string protocol, int port)
         {
             Fill(phone, protocol, port);
             return Start(phone);
@@ -110,7 +110,7 @@ namespace Obralio.PuTTY.Tests
         }
 
         /// <summary>Waits until the page shows text; returns what was printed meanwhile.</summary>
-        private static string Until(PhoneRunner phone, string text)
+        internal static string Until(PhoneRunner phone, string text)
         {
             var output = new StringBuilder();
             for (var i = 0; i < 100; i++)
@@ -124,7 +124,7 @@ namespace Obralio.PuTTY.Tests
             throw new TimeoutException("Never shown: " + text + "\n" + output);
         }
 
-        private static void Enter(PhoneRunner phone, string box, string text)
+        internal static void Enter(PhoneRunner phone, string box, string text)
         {
             phone.Send("type " + box + " " + text);
             phone.Send("enter " + box);

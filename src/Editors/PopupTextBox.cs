@@ -173,10 +173,11 @@ namespace Obralio.PuTTY.Editors
         private static void OkOnClick(object sender, RoutedEventArgs routedEventArgs)
         {
             if (_callback != null) {
-                // The callback runs before the popup closes, and the Closed handler then clears
-                // it.
-                _callback(Editor.Visibility == System.Windows.Visibility.Visible ? Editor.Text : EditorPassword.Password);
+                // The popup closes before the callback runs, so the callback sees no open prompt;
+                // the Closed handler clears the field, hence the local copy.
+                var callback = _callback;
                 Overlay.IsOpen = false;
+                callback(Editor.Visibility == System.Windows.Visibility.Visible ? Editor.Text : EditorPassword.Password);
             }
         }
 
