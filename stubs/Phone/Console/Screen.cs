@@ -45,6 +45,8 @@ namespace ConsolePhone
 		// A public Header property (pivot items, menu items, the app's editors), as text.
 		public static string Header(UIElement e)
 		{
+			if (e is PasswordBox)
+				return ((PasswordBox)e).Tag as string; // the app's ValuedPassword keeps its header there
 			for (var t = e.GetType(); t != null; t = t.BaseType)
 			{
 				var p = t.GetProperty("Header", BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly);
