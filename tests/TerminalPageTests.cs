@@ -30,7 +30,8 @@ namespace Obralio.PuTTY.Tests
             {
                 for (var i = 1; i <= 50; i++)
                     Enter(phone, "TxtInput", "line " + i + " with words past the middle");
-                Assert.DoesNotContain("| line 1 ", Until(phone, "| line 50 "));
+                Until(phone, "| line 50 ");
+                Assert.DoesNotContain("| line 1 ", phone.Send("show"));
                 phone.Send("drag DrawingSurface 0 300");
                 Assert.Contains("| line 1 ", phone.Send("show"));
 
@@ -45,7 +46,7 @@ namespace Obralio.PuTTY.Tests
                 phone.Send("tap \"select text\"");
                 phone.Send("tap BlockSelSwitch");
                 phone.Send("drag DrawingSurface -200 -40");
-                Assert.Contains("[Clipboard] 20 with words pa" + NL + " 21 with words pa" + NL, phone.Send("tap copy"));
+                Assert.Contains("[Clipboard] 20 with words past the" + NL + " 21 with words past the" + NL, phone.Send("tap copy"));
             });
         }
 
@@ -79,7 +80,8 @@ namespace Obralio.PuTTY.Tests
                 Assert.DoesNotContain("#PastePanel", phone.Send("show"));
                 Assert.Contains("[OK/Cancel]?", phone.Send("back", "cancel"));
                 Enter(phone, "TxtInput", "still here");
-                Until(phone, "| still here");
+                // The paste added no Enter.
+                Until(phone, "| pasted textstill here");
                 phone.Send("back", "ok");
                 Until(phone, "MainPage");
             });
