@@ -3,27 +3,27 @@ using System.Collections.Generic;
 
 namespace Obralio.PuTTYComp
 {
-    /// <summary>
-    /// Persistent storage the engine keeps its sessions and host keys in, one dictionary per key.
-    /// </summary>
-    public interface IPuTTYStorage
-    {
-        IDictionary<string, object> OpenStorageKey(string name);
-        void WriteStorage(string name, IDictionary<string, object> node);
-        void DeleteStorage(string name);
-        string FindSessionName(int index);
-    }
+	/// <summary>
+	/// Persistent storage the engine keeps its sessions and host keys in, one dictionary per key.
+	/// </summary>
+	public interface IPuTTYStorage
+	{
+		IDictionary<string, object> OpenStorageKey(string name);
+		void WriteStorage(string name, IDictionary<string, object> node);
+		void DeleteStorage(string name);
+		string FindSessionName(int index);
+	}
 
-    /// <summary>
-    /// Keeps the storage the app hands in at start-up.
-    /// </summary>
-    public static class PuTTYStorage
-    {
-        internal static IPuTTYStorage Storage { get; private set; }
+	/// <summary>
+	/// Keeps the storage the app hands in at start-up.
+	/// </summary>
+	public static class PuTTYStorage
+	{
+		internal static IPuTTYStorage Storage { get; private set; }
 
-        public static void Init(IPuTTYStorage storage)
-        {
-            Storage = storage;
-        }
-    }
+		public static void Init(IPuTTYStorage storage)
+		{
+			Storage = storage;
+		}
+	}
 }
