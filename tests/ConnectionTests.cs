@@ -74,7 +74,7 @@ namespace Obralio.PuTTY.Tests
 		/// </summary>
 		private static string Start(PhoneRunner phone)
 		{
-			var output = phone.Send("tap Open", "ok") + phone.Send("wait 3000", "ok");
+			var output = phone.Send("tap Open\nwait 3000", "ok");
 			if (phone.Send("show").Contains("#KeyboardSettingsOverlay"))
 				output += phone.Send("tap ok", "ok");
 			return output;

@@ -58,7 +58,7 @@ namespace Obralio.PuTTY.Tests
 			return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "putty-phone-" + Guid.NewGuid().ToString("N"))).FullName;
 		}
 
-		/// <summary>Sends one command and returns its output (without "> done").</summary>
+		/// <summary>Sends one command (or several, one a line) and returns its output (without "> done").</summary>
 		public string Send(string command, params string[] answers)
 		{
 			try
@@ -69,7 +69,12 @@ namespace Obralio.PuTTY.Tests
 			{
 				// The app has already ended; what it printed last is still read.
 			}
-			return Read(answers);
+			// Several lines are queued at once, so the console takes the next command before a
+			// question that comes on its own in between could take it as its answer.
+			var output = "";
+			foreach (var line in command.Split('\n'))
+				output += Read(answers);
+			return output;
 		}
 
 		/// <summary>The exit code once the app has ended (after Back, quit, a crash...).</summary>
