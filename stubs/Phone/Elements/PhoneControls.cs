@@ -108,11 +108,8 @@ namespace Microsoft.Phone.Controls.Primitives
 
 		private static object HeaderOf(UIElement container)
 		{
-			var pivotItem = container as PivotItem;
-			if (pivotItem != null)
-				return pivotItem.Header;
-			var panoramaItem = container as PanoramaItem;
-			return panoramaItem != null ? panoramaItem.Header : null;
+			var item = container as PagedItem;
+			return item != null ? item.Header : null;
 		}
 
 		// The items shown: the selected one, or all for a panorama.
@@ -192,10 +189,11 @@ namespace Microsoft.Phone.Controls.Primitives
 
 namespace Microsoft.Phone.Controls
 {
-	public class PivotItem : ContentControl
+	// What a pivot item and a panorama item share: the header their control shows.
+	public abstract class PagedItem : ContentControl
 	{
 		public static readonly DependencyProperty HeaderProperty =
-			DependencyProperty.Register("Header", typeof(object), typeof(PivotItem), new PropertyMetadata(null, OnHeaderChanged));
+			DependencyProperty.Register("Header", typeof(object), typeof(PagedItem), new PropertyMetadata(null, OnHeaderChanged));
 
 		public object Header
 		{
@@ -209,6 +207,10 @@ namespace Microsoft.Phone.Controls
 			if (owner != null)
 				owner.RebuildHeaders();
 		}
+	}
+
+	public class PivotItem : PagedItem
+	{
 	}
 
 	public class Pivot : PagedItemsControl
@@ -216,23 +218,8 @@ namespace Microsoft.Phone.Controls
 		protected override DependencyObject GetContainerForItemOverride() { return new PivotItem(); }
 	}
 
-	public class PanoramaItem : ContentControl
+	public class PanoramaItem : PagedItem
 	{
-		public static readonly DependencyProperty HeaderProperty =
-			DependencyProperty.Register("Header", typeof(object), typeof(PanoramaItem), new PropertyMetadata(null, OnHeaderChanged));
-
-		public object Header
-		{
-			get { return GetValue(HeaderProperty); }
-			set { SetValue(HeaderProperty, value); }
-		}
-
-		private static void OnHeaderChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
-		{
-			var owner = ((UIElement)d).VisualParent as PagedItemsControl;
-			if (owner != null)
-				owner.RebuildHeaders();
-		}
 	}
 
 	public class Panorama : PagedItemsControl
