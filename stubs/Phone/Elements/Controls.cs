@@ -300,16 +300,7 @@ namespace System.Windows.Controls
 		public UIElement Content
 		{
 			get { return content; }
-			set
-			{
-				if (content == value)
-					return;
-				if (value != null && value.VisualParent != null)
-					throw new InvalidOperationException("Element is already the child of another element.");
-				ReleaseChild(content);
-				content = value;
-				AdoptChild(content);
-			}
+			set { SetSingleChild(ref content, value); }
 		}
 
 		public override IEnumerable<UIElement> VisualChildren

@@ -233,8 +233,6 @@ namespace System.Windows.Controls
 		// Places a container among the shown children; Pivot and Panorama hold their items themselves.
 		internal virtual void AddContainer(int index, UIElement container)
 		{
-			if (container.VisualParent != null)
-				throw new InvalidOperationException("Element is already the child of another element.");
 			ItemsHost.Children.Insert(index, container);
 		}
 

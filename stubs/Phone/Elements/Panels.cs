@@ -307,16 +307,7 @@ namespace System.Windows.Controls
 		public UIElement Child
 		{
 			get { return child; }
-			set
-			{
-				if (child == value)
-					return;
-				if (value != null && value.VisualParent != null)
-					throw new InvalidOperationException("Element is already the child of another element.");
-				ReleaseChild(child);
-				child = value;
-				AdoptChild(child);
-			}
+			set { SetSingleChild(ref child, value); }
 		}
 
 		public Brush Background

@@ -67,6 +67,18 @@ namespace System.Windows
 			child.OnParentChanged();
 		}
 
+		// Puts value in a single-child slot (Border.Child, Popup.Child, UserControl.Content) in place of the field's element.
+		internal void SetSingleChild(ref UIElement field, UIElement value)
+		{
+			if (field == value)
+				return;
+			if (value != null && value.VisualParent != null)
+				throw new InvalidOperationException("Element is already the child of another element.");
+			ReleaseChild(field);
+			field = value;
+			AdoptChild(field);
+		}
+
 		internal virtual void OnParentChanged() { }
 
 		// Whether children outside this element's bounds are cut off (not shown, not hit).
