@@ -75,8 +75,11 @@ namespace System.Windows
 		}
 
 		// Finds a property by owner type (or a base of it) and name; the XAML loader uses it.
+		// A type's dependency properties are registered by its static fields, which run on first use only.
 		public static DependencyProperty Find(Type ownerType, string name)
 		{
+			for (var t = ownerType; t != null; t = t.BaseType)
+				System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(t.TypeHandle);
 			lock (registered)
 			{
 				for (var t = ownerType; t != null; t = t.BaseType)

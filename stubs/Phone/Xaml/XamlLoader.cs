@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -168,20 +167,12 @@ namespace System.Windows.Markup
 			return null;
 		}
 
-		// A type's dependency properties are registered by its static fields, which run on first use only.
-		private static DependencyProperty FindDependencyProperty(Type type, string name)
-		{
-			for (var t = type; t != null; t = t.BaseType)
-				RuntimeHelpers.RunClassConstructor(t.TypeHandle);
-			return DependencyProperty.Find(type, name);
-		}
-
 		// Sets a property given by name (styles' setters and the loader use it); a string is converted
 		// to the property's type. With keepLocalValues a dependency property that has a value stays.
 		internal static void SetMember(object target, string name, object value, bool keepLocalValues)
 		{
 			var prop = FindProperty(target.GetType(), name);
-			var dp = FindDependencyProperty(target.GetType(), name);
+			var dp = DependencyProperty.Find(target.GetType(), name);
 			var dobj = target as DependencyObject;
 			if (keepLocalValues && dp != null && dobj != null && dobj.HasLocalValue(dp))
 				return;
@@ -457,7 +448,7 @@ namespace System.Windows.Markup
 					if (value.StartsWith("{}", StringComparison.Ordinal))
 						value = value.Substring(2);
 					var prop = FindProperty(o.GetType(), name);
-					var dp = FindDependencyProperty(o.GetType(), name);
+					var dp = DependencyProperty.Find(o.GetType(), name);
 					var type = prop != null ? prop.PropertyType : dp != null ? dp.PropertyType : typeof(string);
 					SetMember(o, name, ConvertText(value, type, e), false);
 				}
@@ -508,7 +499,7 @@ namespace System.Windows.Markup
 			private static void SetBinding(object o, string name, Binding binding)
 			{
 				var fe = o as FrameworkElement;
-				var dp = FindDependencyProperty(o.GetType(), name);
+				var dp = DependencyProperty.Find(o.GetType(), name);
 				if (fe == null || dp == null)
 					throw new XamlParseException("Cannot bind " + o.GetType().Name + "." + name + ": not a dependency property of an element");
 				fe.SetBinding(dp, binding);
