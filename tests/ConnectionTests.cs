@@ -29,7 +29,7 @@ namespace Obralio.PuTTY.Tests
 		{
 			var listener = new TcpListener(IPAddress.Loopback, 0);
 			listener.Start();
-			var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			var port = PortOf(listener);
 			listener.Stop();
 			return port;
 		}

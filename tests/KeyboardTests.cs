@@ -42,7 +42,7 @@ namespace Obralio.PuTTY.Tests
 
 			public int Port
 			{
-				get { return ((IPEndPoint)_listener.LocalEndpoint).Port; }
+				get { return ConnectionTests.PortOf(_listener); }
 			}
 
 			public void WaitConnected()

@@ -82,7 +82,7 @@ namespace Obralio.PuTTY.Tests
 			{
 				using (var phone = new PhoneRunner(dataHome: _home))
 				{
-					SessionsTests.Edit(phone, "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port.ToString(), "Raw", "bob");
+					SessionsTests.Edit(phone, "127.0.0.1", ConnectionTests.PortOf(listener).ToString(), "Raw", "bob");
 					SessionsTests.Save(phone, "alpha");
 					phone.Send("launch /launch?alpha");
 					await listener.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
