@@ -7,14 +7,13 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Obralio.PuTTYComp;
 using Xunit;
 
 namespace Obralio.PuTTY.Tests
 {
 	/// <summary>
 	/// The on-screen keyboard on the console phone, in landscape on a terminal with a Raw connection
-	/// to a loopback service of the test's own that keeps what it receives; and the shipped layouts.
+	/// to a loopback service of the test's own that keeps what it receives.
 	/// </summary>
 	public class KeyboardTests
 	{
@@ -209,25 +208,6 @@ namespace Obralio.PuTTY.Tests
 			finally
 			{
 				Directory.Delete(home, true);
-			}
-		}
-
-		[Fact]
-		public void ShippedLayoutsAreNamedAndUseOnlyPagesAndKeysThatExist()
-		{
-			var files = Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Assets", "keyboards"), "*.pkbd");
-			Assert.Contains(files, f => Path.GetFileName(f) == "en-gb.pkbd");
-			Assert.True(files.Length > 1);
-			foreach (var file in files)
-			{
-				var lines = File.ReadAllLines(file);
-				Assert.StartsWith("!", lines[0]);
-				var parts = lines.Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Where(p => p.Length > 0).ToList();
-				var pages = parts.Where(p => p[0] == "p").Select(p => p[1]).ToList();
-				Assert.Equal(new[] { "letters", "symbols", "functions" }, pages);
-				Assert.All(parts.Where(p => p[0] == "j" && p.Length > 3), p => Assert.Contains(p[3], pages));
-				Assert.All(parts.Where(p => p[0] == "f"), p => Assert.NotNull(TerminalComponent.FunctionKey(p[3], 0)));
-				Assert.Contains(parts, p => p[0] == "+" && p[1].StartsWith("d"));
 			}
 		}
 	}

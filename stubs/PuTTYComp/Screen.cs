@@ -1,10 +1,7 @@
 // Replacement for the missing native engine's terminal emulation: the screen buffer with scrollback.
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Text;
-
-[assembly: InternalsVisibleTo("PuTTY.Tests")]
 
 namespace Obralio.PuTTYComp
 {
