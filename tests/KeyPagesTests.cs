@@ -58,7 +58,10 @@ namespace Obralio.PuTTY.Tests
 			{
 				OpenList(phone);
 				phone.Send("tap New");
-				Assert.Contains("#GenerateButton enabled=false", phone.Send("show"));
+				var page = phone.Send("show");
+				Assert.Contains("#GenerateButton \"Generate\" enabled=false", page);
+				foreach (var header in new[] { "Private Key", "Comment for Key", "Type of Key to Generate", "Key Size" })
+					Assert.Contains("header=\"" + header + "\"", page);
 				phone.Send("type KeyName work");
 				Assert.DoesNotContain("enabled=false", phone.Send("show"));
 				Assert.Contains("[MessageBox] Invalid key size.", Generate(phone, "work", "100"));
