@@ -28,6 +28,10 @@ namespace ConsolePhone
 		private static Dispatcher dispatcher;
 		private static bool busy, dirty;
 		private static int settling;
+		// Touches come a frame apart: the next command waits a frame after one ends, so the short
+		// timers it started (under a frame) tick before the next touch, as they do on the phone.
+		private static readonly long FrameTicks = TimeSpan.FromMilliseconds(16).Ticks;
+		private static long nextInput;
 		private static string startFolder;
 
 		private static PhoneApplicationFrame Frame { get { return Obralio.PuTTY.App.RootFrame; } }
@@ -114,7 +118,7 @@ namespace ConsolePhone
 						continue;
 					}
 					string line;
-					if (!busy && Lines.TryTake(out line))
+					if (!busy && Dispatcher.Now >= nextInput && Lines.TryTake(out line))
 					{
 						busy = true;
 						dirty = true;
@@ -129,7 +133,8 @@ namespace ConsolePhone
 					Crash(ex);
 					continue;
 				}
-				dispatcher.Wait(TimeSpan.FromSeconds(1));
+				var now = Dispatcher.Now;
+				dispatcher.Wait(nextInput > now ? TimeSpan.FromTicks(nextInput - now) : TimeSpan.FromSeconds(1));
 			}
 		}
 
@@ -164,6 +169,7 @@ namespace ConsolePhone
 				dispatcher.BeginInvoke(Settle);
 				return;
 			}
+			nextInput = Dispatcher.Now + FrameTicks;
 			Console.Out.WriteLine("> done");
 			Console.Out.Flush();
 			busy = false;
