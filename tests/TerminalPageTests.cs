@@ -35,18 +35,20 @@ namespace Obralio.PuTTY.Tests
 				phone.Send("drag DrawingSurface 0 300");
 				Assert.Contains("| line 1 ", phone.Send("show"));
 
-				// The drag starts at the surface's centre; copy waits for a selection.
-				phone.Send("tap \"select text\"");
+				// The drag starts at the surface's centre; copy waits for a selection. The surface
+				// resizes 50 ms after the selection panel takes the input box's place, so the drag
+				// waits for it as a person's would.
+				phone.Send("tap \"select text\"\nwait 100");
 				Assert.Contains("disabled: copy", phone.Send("tap copy"));
 				phone.Send("drag DrawingSurface -200 -40");
 				var copied = phone.Send("tap copy");
-				Assert.Contains("[Clipboard] 20 with words past the middle" + NL + "line 21 with words past the middle" + NL + "line 22", copied);
+				Assert.Contains("[Clipboard] 23 with words past the middle" + NL + "line 24 with words past the middle" + NL + "line 25", copied);
 				Assert.Contains("[MessageBox] The following data has been copied to the clipboard:", copied);
 
-				phone.Send("tap \"select text\"");
+				phone.Send("tap \"select text\"\nwait 100");
 				phone.Send("tap BlockSelSwitch");
 				phone.Send("drag DrawingSurface -200 -40");
-				Assert.Contains("[Clipboard] 20 with words past the" + NL + " 21 with words past the" + NL, phone.Send("tap copy"));
+				Assert.Contains("[Clipboard] 23 with words past the" + NL + " 24 with words past the" + NL, phone.Send("tap copy"));
 			});
 		}
 
