@@ -18,8 +18,8 @@ namespace Obralio.PuTTY
 
         static void LoadSound(Sounds sound, string file)
         {
-            var stream = TitleContainer.OpenStream("Assets/Sounds/" + file + ".wav");
-            Effects[(int) sound] = SoundEffect.FromStream(stream);
+            using (var stream = TitleContainer.OpenStream("Assets/Sounds/" + file + ".wav"))
+                Effects[(int) sound] = SoundEffect.FromStream(stream);
         }
 
         static Audio()

@@ -688,8 +688,9 @@ namespace Obralio.PuTTY
 						return;
 					}
 
+					var wasBackground = _isBackground;
 					_isBackground = false;
-					if (_isBackground)
+					if (wasBackground)
 					{
 						var toast = new ShellToast { Title = "PuTTY", Content = AppResources.BeenDisconnected, NavigationUri = new Uri("/MainPage.xaml", UriKind.Relative) };
 						toast.Show();

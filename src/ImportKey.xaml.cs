@@ -62,15 +62,15 @@ namespace Obralio.PuTTY
                 StorageFolder dat = await keyfoldert;
                 int i = 0;
                 StorageFolder sf = dat;
-                // Base64 of the UTF-8 name keeps any characters of the shared name out of the file
-                // name. Example: "id" becomes "aWQ=.ppk".
-                String filename = String.Concat(Convert.ToBase64String(Encoding.UTF8.GetBytes(fileInfo.ShortName)), ".ppk");
+                // Base64 of the UTF-8 name, with '_' for '/', keeps any characters of the shared
+                // name out of the file name. Example: "id" becomes "aWQ=.ppk".
+                String filename = String.Concat(Convert.ToBase64String(Encoding.UTF8.GetBytes(fileInfo.ShortName)).Replace('/', '_'), ".ppk");
                 // On a clash the counter goes into the name before encoding, so "id[1]", "id[2]"
                 // and so on are tried until one is free.
                 while (File.Exists(Path.Combine(sf.Path, filename)))
                 {
                     i++;
-                    filename = String.Concat(Convert.ToBase64String(Encoding.UTF8.GetBytes(String.Format("{0}[{1}]", fileInfo.ShortName, i))), ".ppk");
+                    filename = String.Concat(Convert.ToBase64String(Encoding.UTF8.GetBytes(String.Format("{0}[{1}]", fileInfo.ShortName, i))).Replace('/', '_'), ".ppk");
                 }
                 // ReplaceExisting only matters if a file appears between the check and the copy.
                 await SharedStorageAccessManager.CopySharedFileAsync(sf, filename, NameCollisionOption.ReplaceExisting, fileInfo.Token);

@@ -52,10 +52,10 @@ namespace Obralio.PuTTY
             // Waits synchronously for the keys folder. It is created if absent, so the existence
             // check below has a directory to look in.
             var keepFolder = localFolder.CreateFolderAsync("keys", CreationCollisionOption.OpenIfExists).AsTask().Result;
-            // The stored file name is the Base64 of the UTF-8 key name, e.g. "ab" becomes
-            // "YWI=.ppk". KeySelection rebuilds paths the same way, so both encodings must stay
-            // identical.
-            var filename = Path.Combine(keepFolder.Path, Convert.ToBase64String(Encoding.UTF8.GetBytes(KeyName.Text)) + ".ppk");
+            // The stored file name is the Base64 of the UTF-8 key name with '_' for '/', e.g. "ab"
+            // becomes "YWI=.ppk" and "ab?" "YWI_.ppk". KeySelection rebuilds paths the same way, so
+            // both encodings must stay identical.
+            var filename = Path.Combine(keepFolder.Path, Convert.ToBase64String(Encoding.UTF8.GetBytes(KeyName.Text)).Replace('/', '_') + ".ppk");
             if (File.Exists(filename))
             {
                 MessageBox.Show(AppResources.KeyAlreadyExists);
@@ -88,7 +88,20 @@ namespace Obralio.PuTTY
 
             var t = new Task(() =>
             {
-                PuTTYInterop.CreateKey(comment, filename, type, size, pass);
+                try
+                {
+                    PuTTYInterop.CreateKey(comment, filename, type, size, pass);
+                }
+                catch (Exception ex)
+                {
+                    // A failed key leaves the page usable again and says why.
+                    Dispatcher.BeginInvoke(() =>
+                    {
+                        Blocker.Visibility = Visibility.Collapsed;
+                        MessageBox.Show(ex.Message);
+                    });
+                    return;
+                }
                 
                 // Page state and navigation must be touched on the UI thread, so they are
                 // marshalled back through the Dispatcher.

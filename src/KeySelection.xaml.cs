@@ -90,7 +90,7 @@ namespace Obralio.PuTTY
             var localFolder = ApplicationData.Current.LocalFolder;
 
             return Path.Combine(localFolder.Path, Path.Combine("keys",
-                Convert.ToBase64String(Encoding.UTF8.GetBytes(keyName)) + ".ppk"));
+                Convert.ToBase64String(Encoding.UTF8.GetBytes(keyName)).Replace('/', '_') + ".ppk"));
         }
 
         private void BtnNewOnClick(object sender, EventArgs eventArgs)
@@ -129,7 +129,7 @@ namespace Obralio.PuTTY
         {
             // Inverse of ToFileName. A .ppk file whose base name is not valid Base64 makes
             // FromBase64String throw.
-            byte[] b = Convert.FromBase64String(Path.GetFileNameWithoutExtension(path ?? string.Empty));
+            byte[] b = Convert.FromBase64String(Path.GetFileNameWithoutExtension(path ?? string.Empty).Replace('_', '/'));
             return Encoding.UTF8.GetString(b, 0, b.Length);
         }
 
@@ -169,7 +169,7 @@ namespace Obralio.PuTTY
             var localFolder = ApplicationData.Current.LocalFolder;
 
             string filename = Path.Combine(localFolder.Path, Path.Combine("keys",
-                Convert.ToBase64String(Encoding.UTF8.GetBytes((string) KeyListBox.SelectedItem)) + ".ppk"));
+                Convert.ToBase64String(Encoding.UTF8.GetBytes((string) KeyListBox.SelectedItem)).Replace('/', '_') + ".ppk"));
             // Protected keys need a passphrase before the public key can be read. Otherwise an
             // empty passphrase is passed.
             if (PuTTYInterop.KeyIsPassphraseProtected(filename))
@@ -193,7 +193,7 @@ namespace Obralio.PuTTY
                     var localFolder = ApplicationData.Current.LocalFolder;
 
                     var filename = Path.Combine(localFolder.Path, Path.Combine("keys",
-                        Convert.ToBase64String(Encoding.UTF8.GetBytes((string) KeyListBox.SelectedItem)) + ".ppk"));
+                        Convert.ToBase64String(Encoding.UTF8.GetBytes((string) KeyListBox.SelectedItem)).Replace('/', '_') + ".ppk"));
 
                     ShowPublicKey(filename, password);
                     tmr.Stop();

@@ -48,8 +48,7 @@ namespace Obralio.PuTTY
 
                 // Compositions.txt is missing from http://unicode.org/Public/UNIDATA/, so we can use UnicodeData.txt instead
                 // The UnicodeData.txt file gets split into separate lines
-                String[] lines = File.OpenText("Assets/UnicodeData.txt").
-	                ReadToEnd().
+                String[] lines = File.ReadAllText("Assets/UnicodeData.txt").
 	                Split('\n');
 				
                 // For each separate line, we split that into fields separated by semicolons
@@ -669,7 +668,7 @@ namespace Obralio.PuTTY
                 case "8":
                     return new byte[] { 127 };
                 case "-":
-                    return new byte[] { 27 };
+                    return new byte[] { 31 };
                 case "~":
                     return new byte[] { 30 };
             }
@@ -838,6 +837,8 @@ namespace Obralio.PuTTY
         {
             _modifierKeys.Clear();
             _pages.Clear();
+            _btnLetters.Clear();
+            _btnAlphas.Clear();
 
             // Child 0 is the ShowKeyboard strip from the XAML. Everything after it is a page from
             // the previous layout and gets removed.

@@ -235,12 +235,13 @@ namespace Obralio.PuTTY
             set
             {
                 _isConnected = value;
-                if (_activeInstance != null)
+                var instance = _activeInstance;
+                if (instance != null)
                 {
                         // The setter may be called from a non-UI thread, so the blocker is updated
-                        // through the dispatcher.
-                        _activeInstance.Dispatcher.BeginInvoke(() =>
-                                _activeInstance.Blocker.Visibility = _isConnected ? Visibility.Collapsed : Visibility.Visible
+                        // through the dispatcher, on the page that was active when it was set.
+                        instance.Dispatcher.BeginInvoke(() =>
+                                instance.Blocker.Visibility = _isConnected ? Visibility.Collapsed : Visibility.Visible
                         );
                 }
             }
@@ -558,7 +559,7 @@ namespace Obralio.PuTTY
                         // whitespace.
                         BtnCopy.IsEnabled = !string.IsNullOrEmpty(selection) && !string.IsNullOrEmpty(selection.Trim());
                 }
-                Keyboard.CaptureEnabled = true;
+                Keyboard.CaptureEnabled = Mode == TerminalMode.Normal;
         }
 
         public static void MaskNextInput(bool mask)

@@ -73,6 +73,19 @@ namespace Obralio.PuTTY.Tests
 				Assert.True(PuTTYInterop.KeyIsPassphraseProtected(KeyFile(phone, "work")));
 				phone.Send("tap New");
 				Assert.Contains("[MessageBox] key already exists", Generate(phone, "work", "1024"));
+
+				// A name too long for a file name: the failure is shown and the page can be left.
+				var failed = Generate(phone, new string('k', 200), "1024");
+				for (var i = 0; i < 100 && !failed.Contains("[MessageBox]"); i++)
+					failed += phone.Send("wait 100");
+				Assert.Contains("[MessageBox] The key could not be written", failed);
+				phone.Send("back");
+				// A name whose Base64 holds a '/' is stored, listed and shown like any other.
+				phone.Send("tap New");
+				Generate(phone, "ab?", "1024");
+				Assert.Contains("ListBoxItem \"ab?\" selected", ConnectionTests.Until(phone, "KeySelection"));
+				phone.Send("tap ab?");
+				Assert.Contains("Button \"ab?\"", phone.Send("show"));
 			}
 		}
 

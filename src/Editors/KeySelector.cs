@@ -9,7 +9,7 @@ namespace Obralio.PuTTY.Editors
 {
     /// <summary>
     /// Editor for a key file setting; the stored value is a path whose file name, without
-    /// extension, is Base64 of the UTF-8 display name.
+    /// extension, is Base64 of the UTF-8 display name, with '_' for '/'.
     /// </summary>
     class KeySelector : IValueEditor
     {
@@ -67,7 +67,7 @@ namespace Obralio.PuTTY.Editors
                 } else {
                     // For example a value of "Zm9v.ppk" shows the name "foo"; a name that is not
                     // valid Base64 throws FormatException here.
-                    var bytes = System.Convert.FromBase64String(Path.GetFileNameWithoutExtension(value));
+                    var bytes = System.Convert.FromBase64String(Path.GetFileNameWithoutExtension(value).Replace('_', '/'));
                     _button.Content = Encoding.UTF8.GetString(bytes, 0, bytes.Length);
                 }
 

@@ -109,8 +109,8 @@ namespace Obralio.PuTTY.Editors
         }
 
         /// <summary>
-        /// Returns false whether or not the prompt opened; the entered text arrives only through
-        /// the callback, which is never called on dismissal.
+        /// Returns false when another prompt is already open, true when this one opened; the
+        /// entered text arrives only through the callback, which is never called on dismissal.
         /// </summary>
         public static bool Prompt(string title, string value, Action<string> callback, bool passwordMask=false)
         {
@@ -167,7 +167,7 @@ namespace Obralio.PuTTY.Editors
                 Editor.Focus();
             }
             
-            return false;
+            return true;
         }
 
         private static void OkOnClick(object sender, RoutedEventArgs routedEventArgs)

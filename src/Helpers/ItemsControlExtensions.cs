@@ -76,6 +76,9 @@ namespace Obralio.PuTTY.Helpers
                         for (i++; i < list.Items.Count; i++)
                         {
                             container = (FrameworkElement)list.ItemContainerGenerator.ContainerFromIndex(i);
+                            // A container not generated yet lies past the viewport.
+                            if (container == null)
+                                return;
                             try
                             {
                                 itemTransform = container.TransformToVisual(scroller);

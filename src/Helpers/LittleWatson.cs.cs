@@ -104,7 +104,8 @@ namespace Obralio.PuTTY.Helpers
                             };
                             // Deleted again before opening the mail composer, since the app may be
                             // suspended before the finally runs.
-                            SafeDeleteFile(IsolatedStorageFile.GetUserStoreForApplication());
+                            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                                SafeDeleteFile(store);
                             email.Show();
                         }
                     }
@@ -118,7 +119,8 @@ namespace Obralio.PuTTY.Helpers
             {
                 // Runs even after a read or mail failure, so a broken report never prompts on
                 // every start.
-                SafeDeleteFile(IsolatedStorageFile.GetUserStoreForApplication());
+                using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                    SafeDeleteFile(store);
             }
         }
 

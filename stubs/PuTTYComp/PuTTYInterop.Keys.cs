@@ -12,10 +12,14 @@ namespace Obralio.PuTTYComp
 
 		/// <summary>
 		/// Writes a new key file; blocks while puttygen works, so callers run it on a worker thread.
+		/// Throws when the key could not be written.
 		/// </summary>
 		public static void CreateKey(string comment, string filename, int type, int size, string passphrase)
 		{
-			RunPuttygen(passphrase, "--new-passphrase", out _, "-q", "-t", KeyTypes[type], "-b", size.ToString(), "-C", comment ?? "", "-o", filename);
+			if (!RunPuttygen(passphrase, "--new-passphrase", out _, "-q", "-t", KeyTypes[type], "-b", size.ToString(), "-C", comment ?? "", "-o", filename))
+			{
+				throw new IOException("The key could not be written to " + filename);
+			}
 		}
 
 		/// <summary>
