@@ -166,10 +166,7 @@ namespace Obralio.PuTTY
 
         private void BtnExportOnClick(object sender, EventArgs eventArgs)
         {
-            var localFolder = ApplicationData.Current.LocalFolder;
-
-            string filename = Path.Combine(localFolder.Path, Path.Combine("keys",
-                Convert.ToBase64String(Encoding.UTF8.GetBytes((string) KeyListBox.SelectedItem)).Replace('/', '_') + ".ppk"));
+            string filename = ToFileName((string) KeyListBox.SelectedItem);
             // Protected keys need a passphrase before the public key can be read. Otherwise an
             // empty passphrase is passed.
             if (PuTTYInterop.KeyIsPassphraseProtected(filename))
@@ -190,10 +187,7 @@ namespace Obralio.PuTTY
             var tmr = new DispatcherTimer();
             tmr.Tick += (sender, args) =>
                 {
-                    var localFolder = ApplicationData.Current.LocalFolder;
-
-                    var filename = Path.Combine(localFolder.Path, Path.Combine("keys",
-                        Convert.ToBase64String(Encoding.UTF8.GetBytes((string) KeyListBox.SelectedItem)).Replace('/', '_') + ".ppk"));
+                    var filename = ToFileName((string) KeyListBox.SelectedItem);
 
                     ShowPublicKey(filename, password);
                     tmr.Stop();
