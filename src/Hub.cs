@@ -331,9 +331,9 @@ namespace Obralio.PuTTY
 			// sections.
 			if (label == "Tunnels")
 			{
-				var grid = new StackPanel {Orientation = Orientation.Horizontal};
-				grid.Children.Add(section);
-				grid.Children.Add(new TextBlock()
+				var row = new StackPanel {Orientation = Orientation.Horizontal};
+				row.Children.Add(section);
+				row.Children.Add(new TextBlock()
 				{
 					Text = "New", 
 					Foreground = new SolidColorBrush(Colors.Red), 
@@ -341,7 +341,7 @@ namespace Obralio.PuTTY
 					VerticalAlignment = VerticalAlignment.Top,
 					Margin = new Thickness(0.0, 5, 0, 5)
 				});
-				SettingsList.Add(grid);
+				SettingsList.Add(row);
 			}
 			else
 			{
@@ -554,7 +554,7 @@ namespace Obralio.PuTTY
 			Audio.Play(Sounds.Beep);
 		}
 
-		private static void Start()
+		private static void RunSocketMonitor()
 		{
 			// Ticks are marshalled to the UI dispatcher, so the engine only ticks on the UI
 			// thread, never on this one.
@@ -571,7 +571,7 @@ namespace Obralio.PuTTY
 		{
 			if (enable)
 			{
-				_socketMonitor = new Thread(Start);
+				_socketMonitor = new Thread(RunSocketMonitor);
 				_socketMonitor.Start();
 			}
 			else

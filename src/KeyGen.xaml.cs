@@ -51,11 +51,11 @@ namespace Obralio.PuTTY
 
             // Waits synchronously for the keys folder. It is created if absent, so the existence
             // check below has a directory to look in.
-            var keepFolder = localFolder.CreateFolderAsync("keys", CreationCollisionOption.OpenIfExists).AsTask().Result;
+            var keysFolder = localFolder.CreateFolderAsync("keys", CreationCollisionOption.OpenIfExists).AsTask().Result;
             // The stored file name is the Base64 of the UTF-8 key name with '_' for '/', e.g. "ab"
             // becomes "YWI=.ppk" and "ab?" "YWI_.ppk". KeySelection rebuilds paths the same way, so
             // both encodings must stay identical.
-            var filename = Path.Combine(keepFolder.Path, Convert.ToBase64String(Encoding.UTF8.GetBytes(KeyName.Text)).Replace('/', '_') + ".ppk");
+            var filename = Path.Combine(keysFolder.Path, Convert.ToBase64String(Encoding.UTF8.GetBytes(KeyName.Text)).Replace('/', '_') + ".ppk");
             if (File.Exists(filename))
             {
                 MessageBox.Show(AppResources.KeyAlreadyExists);

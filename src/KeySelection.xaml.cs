@@ -137,9 +137,9 @@ namespace Obralio.PuTTY
         {
             var localFolder = ApplicationData.Current.LocalFolder;
 
-            var keepFolder = await localFolder.CreateFolderAsync("keys", CreationCollisionOption.OpenIfExists);
+            var keysFolder = await localFolder.CreateFolderAsync("keys", CreationCollisionOption.OpenIfExists);
             
-            var files = await keepFolder.GetFilesAsync();
+            var files = await keysFolder.GetFilesAsync();
             // Only .ppk files are listed.
             var keys = files.Select(file => file.Name).Where(file => file.EndsWith(".ppk")).Select(ToKeyName).ToList();
             keys.Sort();

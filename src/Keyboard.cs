@@ -53,7 +53,7 @@ namespace Obralio.PuTTY
 				
                 // For each separate line, we split that into fields separated by semicolons
                 // We remove any entries with less than two fields (presumably empty lines)
-				var UnicodeData = lines.
+				var unicodeData = lines.
                     Select(line => line.Split(';')).
                     Where(entry => entry.Length > 1).
                     ToArray();
@@ -66,9 +66,9 @@ namespace Obralio.PuTTY
                 // We extract COMBINING CHARACTERS (because we're going to use them as
                 // diacritics) from the list of fields we generated above and pair
                 // each of them with the character whose name follows "COMBINING "
-                var combinationPairs = from left in UnicodeData
+                var combinationPairs = from left in unicodeData
                                        where left[1].StartsWith("COMBINING ")
-                                       join right in UnicodeData on left[1].Substring(10) equals right[1]
+                                       join right in unicodeData on left[1].Substring(10) equals right[1]
                                        select new KeyValuePair<String, String>(
                                            Regex.Unescape(@"\u" + left[0]),
                                            Regex.Unescape(@"\u" + right[0]));
@@ -77,7 +77,7 @@ namespace Obralio.PuTTY
                 // of pre-composed single-character values as unicode strings,
                 // indexed by a string value of the composition of 2
                 // unicode characters.
-                var precomposedPairs = UnicodeData.
+                var precomposedPairs = unicodeData.
                     Select(entry => new { precomposed = entry[0], match = precompRegex.Match(entry[5]) }).
                     Where(entry => entry.match.Success).
                     ToDictionary(entry => Regex.Unescape(string.Format(@"\u{0}\u{1}", entry.match.Groups[1].Value, entry.match.Groups[2].Value)), entry => Regex.Unescape(@"\u" + entry.precomposed));
@@ -313,10 +313,10 @@ namespace Obralio.PuTTY
                 return;
             }
 
-            var ts = e.GetTouchPoints(null);
+            var touchPoints = e.GetTouchPoints(null);
 
             // Three or more fingers cancel the whole gesture.
-            if (ts.Count > 2)
+            if (touchPoints.Count > 2)
             {
                 InvalidTouch();
                 return;
@@ -325,43 +325,43 @@ namespace Obralio.PuTTY
             if (_invalidState)
             {
                 // After an invalid gesture, all input is ignored until every finger has lifted.
-                if (ts.Count == 0 || (ts.Count == 1 && ts[0].Action == TouchAction.Up)) _invalidState = false;
+                if (touchPoints.Count == 0 || (touchPoints.Count == 1 && touchPoints[0].Action == TouchAction.Up)) _invalidState = false;
                 return;
             }
 
-            if (ts.Count < 1) return;
+            if (touchPoints.Count < 1) return;
 
             KeyButton hovered = null;
 
-            var tf = ts[0];
+            var firstTouch = touchPoints[0];
 
-            var aW = ButtonFromPoint(tf.Position);
+            var firstKey = ButtonFromPoint(firstTouch.Position);
 
-            if (aW != null && (string) aW.Content != String.Empty)
+            if (firstKey != null && (string) firstKey.Content != String.Empty)
             {
-                if (tf.Action == TouchAction.Up)
+                if (firstTouch.Action == TouchAction.Up)
                 {
 					_keyRepeater.Stop();
 
-                    if (ts.Count > 1)
+                    if (touchPoints.Count > 1)
                     {
                         InvalidTouch();
                     }
                     else
                     {
-                        if (!IsModifier(aW)) // If the key being released is not a modifier key, act on it
+                        if (!IsModifier(firstKey)) // If the key being released is not a modifier key, act on it
                         {
-                            btn_Click(aW);
+                            btn_Click(firstKey);
                             ResetModifiers();
                         }
-                        else if (IsModifier(aW) && aW != _firstdown1)
+                        else if (IsModifier(firstKey) && firstKey != _firstdown1)
                         {
-                            btn_Toggle(aW);
+                            btn_Toggle(firstKey);
                         }
-                        else if (aW.Type == KeyButton.ButtonType.Jump &&
-                                 aW != _firstdown1)
+                        else if (firstKey.Type == KeyButton.ButtonType.Jump &&
+                                 firstKey != _firstdown1)
                         {
-                            SwitchTo(aW.TargetPage);
+                            SwitchTo(firstKey.TargetPage);
                             _switchingFromPage = null;
                         }
                         else if (_resetModifiersOnRelease)
@@ -373,7 +373,7 @@ namespace Obralio.PuTTY
 
                         // A slide that started on a jump key returns to the original page once a
                         // key on the target page is released.
-                        if (_switchingFromPage != null && aW.Type != KeyButton.ButtonType.Jump)
+                        if (_switchingFromPage != null && firstKey.Type != KeyButton.ButtonType.Jump)
 						// If we started sliding from another page, then return to it after the key is released
                             SwitchTo(_switchingFromPage);
                     }
@@ -382,52 +382,52 @@ namespace Obralio.PuTTY
                     _switchingFromPage = null;
                     UpdateCaptions();
                 }
-                else if (tf.Action == TouchAction.Down && IsModifier(aW))
+                else if (firstTouch.Action == TouchAction.Down && IsModifier(firstKey))
                 {
-                    btn_Toggle(aW);
-                    _highlighted1 = aW;
-                    _firstdown1 = aW;
+                    btn_Toggle(firstKey);
+                    _highlighted1 = firstKey;
+                    _firstdown1 = firstKey;
                     UpdateCaptions();
                 }
-                else if (tf.Action == TouchAction.Down && aW.Type == KeyButton.ButtonType.Jump)
+                else if (firstTouch.Action == TouchAction.Down && firstKey.Type == KeyButton.ButtonType.Jump)
                 {
-                    _firstdown1 = aW;
+                    _firstdown1 = firstKey;
                     // The page visible before the jump is remembered so that the release can
                     // switch back to it.
                     _switchingFromPage = Board.Children.OfType<Grid>().SingleOrDefault(p=>p.Visibility == Visibility.Visible);
-                    SwitchTo(aW.TargetPage);
+                    SwitchTo(firstKey.TargetPage);
                     // After switching, the key under the finger on the new page is looked up
                     // again, because the old page is now collapsed.
-                    var bW = ButtonFromPoint(tf.Position);
-                    if (bW != null)
+                    var keyOnTargetPage = ButtonFromPoint(firstTouch.Position);
+                    if (keyOnTargetPage != null)
                     {
                         UpdateButtonState(_highlighted1);
-                        UpdateButtonState(bW, true);
-                        _highlighted1 = bW;
+                        UpdateButtonState(keyOnTargetPage, true);
+                        _highlighted1 = keyOnTargetPage;
                     }
                 }
-                else if (aW != _highlighted1)
+                else if (firstKey != _highlighted1)
                 {
-                    if (ts.Count > 1)
+                    if (touchPoints.Count > 1)
                     {
                         InvalidTouch();
                     }
                     else
                     {
                         UpdateButtonState(_highlighted1);
-                        UpdateButtonState(aW, true);
-                        _highlighted1 = aW;
-                        hovered = aW;
+                        UpdateButtonState(firstKey, true);
+                        _highlighted1 = firstKey;
+                        hovered = firstKey;
 
 						_keyRepeater.Stop();
                     }
                 }
                 else
                 {
-                    hovered = aW;
+                    hovered = firstKey;
                 }
 
-                if (tf.Action == TouchAction.Down && !IsModifier(aW))
+                if (firstTouch.Action == TouchAction.Down && !IsModifier(firstKey))
                 {
                     _keyRepeater.Stop();
 					// A key going down arms auto-repeat with 7,500,000 ticks (750 ms) of delay
@@ -438,7 +438,7 @@ namespace Obralio.PuTTY
             }
             else
             {
-                if (ts.Count > 1)
+                if (touchPoints.Count > 1)
                 {
                     InvalidTouch();
                 }
@@ -449,10 +449,10 @@ namespace Obralio.PuTTY
                 }
             }
 
-            if (ts.Count == 2)
+            if (touchPoints.Count == 2)
             {
-                var tf2 = ts[1];
-                var cd = ButtonFromPoint(tf2.Position);
+                var secondTouch = touchPoints[1];
+                var secondKey = ButtonFromPoint(secondTouch.Position);
 
                 // A second finger only counts while the first finger is holding a modifier or dead
                 // key. Otherwise the two-finger touch is cancelled.
@@ -462,39 +462,39 @@ namespace Obralio.PuTTY
                     return;
                 }
 
-                if (cd != null)
+                if (secondKey != null)
                 {
-                    if (tf2.Action != TouchAction.Up)
+                    if (secondTouch.Action != TouchAction.Up)
                     {
-                        hovered = cd;
+                        hovered = secondKey;
                     }
 
                     // The second key is dropped if it would send nothing, or if it is the same
                     // modifier the first finger already holds.
-                    if ((!IsModifier(aW) && GetButtonBytes(cd) == null) || cd.Modifier == _highlighted1.Modifier)
+                    if ((!IsModifier(firstKey) && GetButtonBytes(secondKey) == null) || secondKey.Modifier == _highlighted1.Modifier)
                     {
-                        cd = null;
+                        secondKey = null;
                     }
                 }
 
-                if (tf2.Action == TouchAction.Up)
+                if (secondTouch.Action == TouchAction.Up)
                 {
-                    if (cd != null)
+                    if (secondKey != null)
                     {
-                        if (IsModifier(cd))
+                        if (IsModifier(secondKey))
                         {
-                            btn_Toggle(cd);
+                            btn_Toggle(secondKey);
                             UpdateCaptions();
                         }
-                        else if (cd.Type == KeyButton.ButtonType.Jump)
+                        else if (secondKey.Type == KeyButton.ButtonType.Jump)
                         {
-                            SwitchTo(cd.TargetPage);
-                            UpdateButtonState(cd);
+                            SwitchTo(secondKey.TargetPage);
+                            UpdateButtonState(secondKey);
                         }
                         else
                         {
-                            btn_Click(cd);
-                            UpdateButtonState(cd);
+                            btn_Click(secondKey);
+                            UpdateButtonState(secondKey);
                         }
                         _highlighted2 = null;
                     }
@@ -503,30 +503,30 @@ namespace Obralio.PuTTY
                     // modifiers instead of leaving them latched.
                     _resetModifiersOnRelease = true;
                 }
-                else if (cd != _highlighted2)
+                else if (secondKey != _highlighted2)
                 {
                     UpdateButtonState(_highlighted2);
-                    UpdateButtonState(cd, true);
-                    _highlighted2 = cd;
+                    UpdateButtonState(secondKey, true);
+                    _highlighted2 = secondKey;
                 }
             }
 
             if (hovered != null && hovered.ShowsPopupPreview && (string) hovered.Content != String.Empty)
             {
-                Grid uc = (Grid)Parent;
+                Grid parentGrid = (Grid)Parent;
                 
-                if (_keyPopup.Parent != uc)
+                if (_keyPopup.Parent != parentGrid)
                 {
-                    uc.Children.Add(_keyPopup);
+                    parentGrid.Children.Add(_keyPopup);
                 }
 
                 _keyPopupContent.Text = (string) hovered.Content;
 
-                var pxUc = hovered.TransformToVisual(Application.Current.RootVisual);
+                var keyTransform = hovered.TransformToVisual(Application.Current.RootVisual);
 
                 // The popup is anchored 2 px above the top centre of the key and raised by its own
                 // height, so that the finger does not cover it.
-                var mid = pxUc.Transform(new Point(hovered.RenderSize.Width / 2, -2));
+                var mid = keyTransform.Transform(new Point(hovered.RenderSize.Width / 2, -2));
 
                 _keyPopup.VerticalOffset = mid.Y - PopupHeight;
                 _keyPopup.HorizontalOffset = mid.X - (PopupWidth / 2);
@@ -570,9 +570,9 @@ namespace Obralio.PuTTY
 
         private KeyButton ButtonFromPoint(Point p)
         {
-            IEnumerable<UIElement> uie = VisualTreeHelper.FindElementsInHostCoordinates(p, this);
+            IEnumerable<UIElement> elements = VisualTreeHelper.FindElementsInHostCoordinates(p, this);
 
-            return uie.OfType<KeyButton>().FirstOrDefault();
+            return elements.OfType<KeyButton>().FirstOrDefault();
         }
 
         /// <summary>
@@ -721,7 +721,7 @@ namespace Obralio.PuTTY
                 : Encoding.UTF8.GetString(bytes, 0, bytes.Length);
         }
 
-        private static Modifiers _lastModiferUpdatedCaptions;
+        private static Modifiers _lastModifierUpdatedCaptions;
         private bool _resetModifiersOnRelease;
         private byte[] _diacritic;
         private byte[] _lastDiacritic;
@@ -734,10 +734,10 @@ namespace Obralio.PuTTY
             var newMod = _currentModifier & Modifiers.ShiftCtrlAltGr;
             // Diacritic arrays are compared by reference, so a newly assigned array always redraws
             // the captions.
-            if (!force && newMod == _lastModiferUpdatedCaptions && _diacritic == _lastDiacritic && _currentDeadKey == _lastDeadKey)
+            if (!force && newMod == _lastModifierUpdatedCaptions && _diacritic == _lastDiacritic && _currentDeadKey == _lastDeadKey)
                 return;
             
-            _lastModiferUpdatedCaptions = newMod;
+            _lastModifierUpdatedCaptions = newMod;
             _lastDiacritic = _diacritic;
             _lastDeadKey = _currentDeadKey;
 

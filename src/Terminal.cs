@@ -36,7 +36,7 @@ namespace Obralio.PuTTY
 		private bool _terminalConnected;
 		private static Terminal _activeInstance;
         private System.Windows.Threading.DispatcherTimer _highPaintTimer;
-        private DateTime _highPaintExpirary;
+        private DateTime _highPaintExpiry;
 		
         private static bool _isConnected, _isMasked;
         private readonly ApplicationBar _applicationBar;
@@ -269,13 +269,13 @@ namespace Obralio.PuTTY
                 }
                 if (!_highPaintTimer.IsEnabled)
                         _highPaintTimer.Start();
-                _highPaintExpirary = DateTime.UtcNow.AddSeconds(3);
+                _highPaintExpiry = DateTime.UtcNow.AddSeconds(3);
         }
 
         private void _highPaintTimer_Tick(object sender, EventArgs e)
         {
                 _terminal.Invalidate();
-                if (DateTime.UtcNow > _highPaintExpirary)
+                if (DateTime.UtcNow > _highPaintExpiry)
                         _highPaintTimer.Stop();
         }
 
@@ -391,10 +391,10 @@ namespace Obralio.PuTTY
 		    "TranslateY",
 		    typeof(double),
 		    typeof(Terminal),
-		    new PropertyMetadata(0.0, OnRenderYPropertyChanged)
+		    new PropertyMetadata(0.0, OnTranslateYPropertyChanged)
 	    );
 
-        private static void OnRenderYPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
+        private static void OnTranslateYPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var p = (Terminal)d;
             p._keyboardHeight = (double)e.NewValue;
@@ -501,10 +501,10 @@ namespace Obralio.PuTTY
         {
 	        // Touch points are in DIPs while the terminal works in physical pixels, so they are
 	        // scaled the same way as the render resolution.
-	        var SF = Application.Current.Host.Content.ScaleFactor / 100.0;
+	        var scale = Application.Current.Host.Content.ScaleFactor / 100.0;
             _terminal.MouseReport(state,
-                origin.X * SF,
-                origin.Y * SF,
+                origin.X * scale,
+                origin.Y * scale,
                 BlockSelSwitch.IsChecked ?? false
             );
         }

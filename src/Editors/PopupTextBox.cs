@@ -191,7 +191,7 @@ namespace Obralio.PuTTY.Editors
         /// </summary>
         public class Results {
             public bool Shown { get; set; }
-            public bool Commited { get; set; }
+            public bool Committed { get; set; }
             public string Value { get; set; }
         }
     }

@@ -91,7 +91,7 @@ namespace Obralio.PuTTY.Editors
             _items.Clear();
         }
 
-        public void PerformAcion(ValuedListItem item)
+        public void PerformAction(ValuedListItem item)
         {
             PuTTYInterop.InvokeControlAux(ID);
         }

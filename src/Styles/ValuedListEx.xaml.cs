@@ -19,7 +19,7 @@ namespace Obralio.PuTTY.Styles
             var btn = (FrameworkElement)sender;
             var item = btn.Tag as ValuedListItem;
             var parent = btn.FindParentOf<Editors.ValuedListEx>();
-            parent.PerformAcion(item);
+            parent.PerformAction(item);
         }
     }
 }
