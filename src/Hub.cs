@@ -81,7 +81,7 @@ namespace Obralio.PuTTY
 			// without a null check.
 			InitTimer();
 
-			PuTTYInterop.SetDefaultFontSize((int) Params.DefaultFontSize);
+			PuTTYInterop.SetDefaultFontSize(Params.DefaultFontSize);
 			PuTTYInterop.Link(this);
 			PuTTYInterop.Init(AppResources.ResourceLanguage);
 
@@ -773,10 +773,9 @@ namespace Obralio.PuTTY
 
 		void IPuTTYInterop.ScheduleTimer(ulong when)
 		{
-			// The engine passes the delay in milliseconds and a TimeSpan tick is 100 ns, so
-			// multiplying by 10000 converts it; for example, 250 becomes 2,500,000 ticks, or 0.25
-			// s. Calling this again restarts the timer with the new delay.
-			_timer.Interval = new TimeSpan((long)when * 10000);
+			// The engine passes the delay in milliseconds; for example, 250 is 0.25 s. Calling this
+			// again restarts the timer with the new delay.
+			_timer.Interval = new TimeSpan((long)when * TimeSpan.TicksPerMillisecond);
 			_timer.Start();
 		}
 	}

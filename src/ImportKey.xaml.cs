@@ -56,24 +56,20 @@ namespace Obralio.PuTTY
             // is copied.
             if (dr.HasValue && dr.Value == 0)
             {
-                StorageFolder keyFolder = ApplicationData.Current.LocalFolder;
-                var keyfoldert = keyFolder.CreateFolderAsync("keys", CreationCollisionOption.OpenIfExists);
-
-                StorageFolder dat = await keyfoldert;
+                StorageFolder keysFolder = await ApplicationData.Current.LocalFolder.CreateFolderAsync("keys", CreationCollisionOption.OpenIfExists);
                 int i = 0;
-                StorageFolder sf = dat;
                 // Base64 of the UTF-8 name, with '_' for '/', keeps any characters of the shared
                 // name out of the file name. Example: "id" becomes "aWQ=.ppk".
                 String filename = String.Concat(Convert.ToBase64String(Encoding.UTF8.GetBytes(fileInfo.ShortName)).Replace('/', '_'), ".ppk");
                 // On a clash the counter goes into the name before encoding, so "id[1]", "id[2]"
                 // and so on are tried until one is free.
-                while (File.Exists(Path.Combine(sf.Path, filename)))
+                while (File.Exists(Path.Combine(keysFolder.Path, filename)))
                 {
                     i++;
                     filename = String.Concat(Convert.ToBase64String(Encoding.UTF8.GetBytes(String.Format("{0}[{1}]", fileInfo.ShortName, i))).Replace('/', '_'), ".ppk");
                 }
                 // ReplaceExisting only matters if a file appears between the check and the copy.
-                await SharedStorageAccessManager.CopySharedFileAsync(sf, filename, NameCollisionOption.ReplaceExisting, fileInfo.Token);
+                await SharedStorageAccessManager.CopySharedFileAsync(keysFolder, filename, NameCollisionOption.ReplaceExisting, fileInfo.Token);
             }
 
             //we always want to close the page

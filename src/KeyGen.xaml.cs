@@ -28,11 +28,10 @@ namespace Obralio.PuTTY
 
             // The list values 0, 1 and 2 follow the order SSH-1 RSA, SSH-2 RSA, SSH-2 DSA. The
             // selected index is passed on as the key type, so the order must not change.
-            IListEditor l = this.KeyType;
-            l.AddListItem("SSH-1 (RSA)", 0);
-            l.AddListItem("SSH-2 (RSA)", 1);
-            l.AddListItem("SSH-2 (DSA)", 2);
-            l.SelectItem(1);
+            KeyType.AddListItem("SSH-1 (RSA)", 0);
+            KeyType.AddListItem("SSH-2 (RSA)", 1);
+            KeyType.AddListItem("SSH-2 (DSA)", 2);
+            KeyType.SelectItem(1);
 
             // The password editors are added after the XAML fields, so they appear below the
             // Generate button.

@@ -215,10 +215,10 @@ namespace Obralio.PuTTY
 		    if (_highlighted1 != null && !IsModifier(_highlighted1))
 		    {
 			    btn_Click(_highlighted1);
-				// After the first repeat fires, the interval drops to 1,000,000 ticks (100 ms), so
+				// After the first repeat fires, the interval drops to 100 ms, so
 				// a held key repeats ten times a second until it is released or is no longer
 				// highlighted.
-				_keyRepeater.Interval = new TimeSpan(100 * 1000 * 10);
+				_keyRepeater.Interval = TimeSpan.FromMilliseconds(100);
 		    }
 		    else
 		    {
@@ -430,9 +430,9 @@ namespace Obralio.PuTTY
                 if (firstTouch.Action == TouchAction.Down && !IsModifier(firstKey))
                 {
                     _keyRepeater.Stop();
-					// A key going down arms auto-repeat with 7,500,000 ticks (750 ms) of delay
+					// A key going down arms auto-repeat with 750 ms of delay
 					// before the first repeat. Modifiers and dead keys never repeat.
-					_keyRepeater.Interval = new TimeSpan(750 * 1000 * 10);
+					_keyRepeater.Interval = TimeSpan.FromMilliseconds(750);
                     _keyRepeater.Start();
                 }
             }
@@ -1136,7 +1136,7 @@ namespace Obralio.PuTTY
                 {
                     // A space gives only the mark. Any other unmatched character is preceded by
                     // it.
-                    bts = bts.Length == 1 && bts[0] == 32 ? Encoding.GetBytes(match).ToArray() : Encoding.GetBytes(match).Concat(bts).ToArray();
+                    bts = bts.Length == 1 && bts[0] == 32 ? Encoding.GetBytes(match) : Encoding.GetBytes(match).Concat(bts).ToArray();
                 }
             }
 
@@ -1171,8 +1171,6 @@ namespace Obralio.PuTTY
 	        // Jump and hide keys carry a Tag and are handled elsewhere, so they send nothing here.
 	        if (btn.Tag != null) return;
 
-			Modifiers mods = _currentModifier;
-
             var bytes = GetButtonBytes(btn);
 
             if (String.IsNullOrEmpty(btn.FKey))
@@ -1182,7 +1180,7 @@ namespace Obralio.PuTTY
             }
             else
             {
-                SendFunctionKey.Invoke(this, btn.FKey, mods);
+                SendFunctionKey.Invoke(this, btn.FKey, _currentModifier);
             }
         }
 

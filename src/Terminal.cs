@@ -60,7 +60,7 @@ namespace Obralio.PuTTY
 
             _activeInstance = this;
             _terminal = new TerminalComponent();
-            _terminal.SizesChanged += (fontSize, columns, rows) => TerminalOnSizesChanged(fontSize, columns, rows);
+            _terminal.SizesChanged += TerminalOnSizesChanged;
             Unloaded += (sender, args) =>
             {
                     if (_activeInstance == this)
@@ -669,7 +669,7 @@ namespace Obralio.PuTTY
             var horzAppBarWidth = new DoubleAnimation
             {
                 To = width,
-                Duration = new Duration(new TimeSpan(25*100000))
+                Duration = new Duration(TimeSpan.FromMilliseconds(250))
             };
             horzAppBarWidth.EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseInOut };
             var storyboard = new Storyboard
