@@ -5,7 +5,7 @@ using Xunit;
 namespace Obralio.PuTTY.Tests
 {
 	/// <summary>
-	/// The main page's session jobs (issue 4) through the console phone: save, load, delete, Load
+	/// The main page's session jobs through the console phone: save, load, delete, Load
 	/// Defaults, persistence, and the dirty state behind the Save and Open buttons.
 	/// </summary>
 	public class SessionsTests

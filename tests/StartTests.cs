@@ -3,7 +3,7 @@ using Xunit;
 namespace Obralio.PuTTY.Tests
 {
 	/// <summary>
-	/// Start-up (issue 3): the console phone starts the app to its main page, whose host panel and
+	/// Start-up: the console phone starts the app to its main page, whose host panel and
 	/// settings list the engine built; Back closes the settings view first, then leaves the app.
 	/// </summary>
 	public class StartTests

@@ -8,7 +8,7 @@ using Xunit;
 namespace Obralio.PuTTY.Tests
 {
 	/// <summary>
-	/// Start-screen tiles, launch links, the crash report and the about panel (issue 9) on the
+	/// Start-screen tiles, launch links, the crash report and the about panel on the
 	/// console phone; each test has its own data home, kept across the phone's restarts.
 	/// </summary>
 	public class TilesTests : IDisposable

@@ -5,7 +5,7 @@ using static Obralio.PuTTY.Tests.SessionsTests;
 namespace Obralio.PuTTY.Tests
 {
 	/// <summary>
-	/// The Tunnels section's jobs (issue 8) through the console phone, without an sshd: add, a
+	/// The Tunnels section's jobs through the console phone, without an sshd: add, a
 	/// refused add, remove, and the tunnels saved with the session.
 	/// </summary>
 	public class TunnelsTests
