@@ -46,13 +46,7 @@ namespace Microsoft.Phone.Controls.Primitives
 		private static void OnTitleChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
 			var control = (PagedItemsControl)d;
-			control.ReleaseChild(control.titleElement);
-			control.titleElement = null;
-			if (e.NewValue is UIElement)
-				control.titleElement = (UIElement)e.NewValue;
-			else if (e.NewValue != null)
-				control.titleElement = new TextBlock { Text = e.NewValue.ToString(), FontSize = 24 };
-			control.AdoptChild(control.titleElement);
+			control.SetHeaderChild(ref control.titleElement, e.NewValue, 24);
 		}
 
 		internal override bool RequiresSelection { get { return true; } }
@@ -286,13 +280,7 @@ namespace Microsoft.Phone.Controls
 		private static void OnHeaderChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
 			var toggle = (ToggleSwitch)d;
-			toggle.ReleaseChild(toggle.headerElement);
-			toggle.headerElement = null;
-			if (e.NewValue is UIElement)
-				toggle.headerElement = (UIElement)e.NewValue;
-			else if (e.NewValue != null)
-				toggle.headerElement = new TextBlock { Text = e.NewValue.ToString() };
-			toggle.AdoptChild(toggle.headerElement);
+			toggle.SetHeaderChild(ref toggle.headerElement, e.NewValue);
 		}
 
 		// A tap flips the switch, then Click is raised.
@@ -388,13 +376,7 @@ namespace Microsoft.Phone.Controls
 		private static void OnHeaderChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
 		{
 			var picker = (ListPicker)d;
-			picker.ReleaseChild(picker.headerElement);
-			picker.headerElement = null;
-			if (e.NewValue is UIElement)
-				picker.headerElement = (UIElement)e.NewValue;
-			else if (e.NewValue != null)
-				picker.headerElement = new TextBlock { Text = e.NewValue.ToString() };
-			picker.AdoptChild(picker.headerElement);
+			picker.SetHeaderChild(ref picker.headerElement, e.NewValue);
 		}
 
 		private static void OnModeChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)

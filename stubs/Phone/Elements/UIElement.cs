@@ -79,6 +79,22 @@ namespace System.Windows
 			AdoptChild(field);
 		}
 
+		// Puts a Header or Title value in the field's place: an element as it is, any other value
+		// as a TextBlock of its text (in fontSize when given), null as nothing.
+		internal void SetHeaderChild(ref UIElement field, object value, double? fontSize = null)
+		{
+			ReleaseChild(field);
+			field = value as UIElement;
+			if (field == null && value != null)
+			{
+				var text = new System.Windows.Controls.TextBlock { Text = value.ToString() };
+				if (fontSize.HasValue)
+					text.FontSize = fontSize.Value;
+				field = text;
+			}
+			AdoptChild(field);
+		}
+
 		internal virtual void OnParentChanged() { }
 
 		// Whether children outside this element's bounds are cut off (not shown, not hit).
